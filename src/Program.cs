@@ -217,9 +217,12 @@ namespace DirectBT
                 serverSocket.Send(obj.Buffer, bytesRead, SocketFlags.None);
             }
             else
+            {
+                // A zero-byte read means the device closed its end, which ends the whole process.
                 Console.Write("Write to Socket (0)");
-            // The read is rearmed even after a zero-byte result, so the loop keeps polling the
-            // Bluetooth stream.
+                thisDevice.Dispose();
+                Environment.Exit(-1);
+            }
             obj.WorkingStream.BeginRead(obj.Buffer, 0, obj.Buffer.Length, btReceiveHandler, obj);
         }        
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -190,6 +191,16 @@ namespace DirectBT.Tests
 			var (sdbd, client) = connectWatch();
 			sdbd.Write("world"u8);
 			Assert.Equal("world"u8.ToArray(), read(client, 5));
+		}
+
+		[Fact]
+		public void deviceClosingEndsRelay()
+		{
+			var (sdbd, client) = connectWatch();
+			sdbd.Close();
+			assertEnds();
+			Assert.Equal(0, client.Read(new byte[1]));
+			Assert.Single(Regex.Matches(printed(), @"Write to Socket \(0\)"));
 		}
 
 		[Fact]
