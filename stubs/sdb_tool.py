@@ -25,15 +25,18 @@ answered = threading.Event()
 
 def print_replies():
     replies = command.makefile("rb")
-    while head := replies.read(1):
-        fields = [replies.read(replies.read(1)[0]) for _ in range(FIELDS.get(head[0], 0))]
-        words = [NAMES.get(head[0], hex(head[0]))]
-        if head[0] == 4:
-            words += [fields[0].decode(), fields[1][::-1].hex().upper()]
-        elif head[0] == 7:
-            words.append(fields[0].decode())
-        print(*words, flush=True)
-        answered.set()
+    try:
+        while head := replies.read(1):
+            fields = [replies.read(replies.read(1)[0]) for _ in range(FIELDS.get(head[0], 0))]
+            words = [NAMES.get(head[0], hex(head[0]))]
+            if head[0] == 4:
+                words += [fields[0].decode(), fields[1][::-1].hex().upper()]
+            elif head[0] == 7:
+                words.append(fields[0].decode())
+            print(*words, flush=True)
+            answered.set()
+    except ConnectionResetError:
+        pass  # DirectBT ended with a command unread
     os._exit(0)
 
 
