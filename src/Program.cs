@@ -369,6 +369,8 @@ namespace DirectBT
             var serviceClass = new Guid("b6a09fda-886e-45ad-9c36-5050db58c8ff");
             try
             {
+                // Close disposed the client, so the data connection takes a new one.
+                thisDevice = new BluetoothClient();
                 thisDevice.Connect(info.DeviceAddress, serviceClass);
             }
             catch(Exception see)

@@ -58,6 +58,7 @@ namespace InTheHand.Net.Sockets
 	public class BluetoothClient : IDisposable
 	{
 		private TcpClient connection;
+		private bool closed;
 
 		/// <summary>
 		/// Without BLUETOOTH_DEVICES this PC has no Bluetooth stack.
@@ -70,10 +71,11 @@ namespace InTheHand.Net.Sockets
 
 		/// <summary>
 		/// Every service of a device answers on its one port; a device out of range, or a port
-		/// where nothing listens, throws SocketException.
+		/// where nothing listens, throws SocketException. A closed client can't connect again.
 		/// </summary>
 		public void Connect(BluetoothAddress address, Guid service)
 		{
+			ObjectDisposedException.ThrowIf(closed, this);
 			var device = BluetoothDeviceInfo.find(address);
 			if (device == null)
 				throw new SocketException((int)SocketError.HostNotFound);
@@ -90,6 +92,7 @@ namespace InTheHand.Net.Sockets
 		{
 			connection?.Close();
 			connection = null;
+			closed = true;
 		}
 
 		public void Dispose()
