@@ -242,6 +242,11 @@ namespace DirectBT
                 return;
             }
 
+            // A zero-byte read means the tool closed the command connection, which ends the
+            // whole process like a disconnect.
+            if (bytesRead == 0)
+                disconnectDevice();
+
             // Each receive is parsed as one whole command, so the sender must not split or merge
             // messages across reads.
             var cmd = new DirectBtCommand(obj.Buffer, bytesRead);

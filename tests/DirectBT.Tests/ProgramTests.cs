@@ -225,6 +225,15 @@ namespace DirectBT.Tests
 		}
 
 		[Fact]
+		public void toolClosingCommandConnectionEnds()
+		{
+			startReady();
+			command.Close();
+			assertEnds();
+			Assert.DoesNotContain("Unknown command", printed());
+		}
+
+		[Fact]
 		public void disconnectEnds()
 		{
 			startReady();
