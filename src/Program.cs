@@ -199,9 +199,12 @@ namespace DirectBT
 
             Console.Write("Write to BT (" + bytesRead + ") : " + Encoding.ASCII.GetString(obj.Buffer, 0, bytesRead).Substring(0, (bytesRead > 10) ? 10 : bytesRead));
             // btStream is assigned only in connectDevice, so data arriving before a device is
-            // connected has nowhere to go.
-            btStream.Write(obj.Buffer, 0, bytesRead);
-            btStream.Flush();
+            // connected has nowhere to go and is dropped.
+            if (btStream != null)
+            {
+                btStream.Write(obj.Buffer, 0, bytesRead);
+                btStream.Flush();
+            }
 
             obj.WorkingSocket.BeginReceive(obj.Buffer, 0, obj.Buffer.Length, SocketFlags.None, socketReceiveHandler, obj);
         }
@@ -305,9 +308,9 @@ namespace DirectBT
 			for(int i = 0; i < devices.Length; i++)
 			{
                 Console.Write(devices[i].DeviceName + ", " + devices[i].DeviceAddress + "\r\n");
-				// Reports only devices whose class of device has all the bits of 0x700 set; others
-				// are just logged.
-				if((devices[i].ClassOfDevice.Value & 0x700) == 0x700)
+				// Reports only devices whose major device class (bits 8-12 of the class of device)
+				// is wearable, 0x700; others are just logged.
+				if((devices[i].ClassOfDevice.Value & 0x1F00) == 0x700)
 				{
 					Console.Write("CoD : " + devices[i].ClassOfDevice);
 					var cmd = new DirectBtCommand(commandSock);
