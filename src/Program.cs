@@ -127,8 +127,8 @@ namespace DirectBT
 
 		private static void startServerSocket()
 		{
-			Thread tdd = new Thread(new ThreadStart(listenServerSocket));
-			tdd.Start();
+			Thread listenThread = new Thread(new ThreadStart(listenServerSocket));
+			listenThread.Start();
 		}
 
         /// <summary>
@@ -167,9 +167,9 @@ namespace DirectBT
                 obj.WorkingSocket = serverSocket;
                 serverSocket.BeginReceive(obj.Buffer, 0, obj.Buffer.Length, SocketFlags.None, socketReceiveHandler, obj);
 			}
-			catch(Exception se)
+			catch(Exception e)
 			{
-				Console.Write(se.ToString());
+				Console.Write(e.ToString());
 				return;
 			}
         }
@@ -352,12 +352,12 @@ namespace DirectBT
 					thisDevice.Connect(info.DeviceAddress, sdbServiceClass);
 					thisDevice.Close();
 				}
-				catch(Exception cee)
+				catch(Exception e)
 				{
 					// if no sdbd, close bluetooth connection
 					var cmd = new DirectBtCommand(commandSock);
 					cmd.setCommand(DirectBtCommand.COMMAND_ERROR);
-					cmd.addData(Encoding.UTF8.GetBytes(cee.ToString().Split('\r', '\n').FirstOrDefault()));
+					cmd.addData(Encoding.UTF8.GetBytes(e.ToString().Split('\r', '\n').FirstOrDefault()));
 					cmd.write();
 					thisDevice.Dispose();
 					Environment.Exit(-1);
@@ -381,11 +381,11 @@ namespace DirectBT
                 thisDevice = new BluetoothClient();
                 thisDevice.Connect(info.DeviceAddress, serviceClass);
             }
-            catch(Exception see)
+            catch(Exception e)
             {
                 var cmd = new DirectBtCommand(commandSock);
                 cmd.setCommand(DirectBtCommand.COMMAND_ERROR);
-                cmd.addData(Encoding.UTF8.GetBytes(see.ToString().Split('\r', '\n').FirstOrDefault()));
+                cmd.addData(Encoding.UTF8.GetBytes(e.ToString().Split('\r', '\n').FirstOrDefault()));
                 cmd.write();
                 thisDevice.Dispose();
                 Environment.Exit(-1);
