@@ -50,8 +50,7 @@ namespace DirectBT
 			var ipAddress = ipEntry.AddressList[0];
 			foreach (var ip in ipEntry.AddressList)
 			{
-				var family = ip.AddressFamily;
-				if(family == AddressFamily.InterNetwork)
+				if(ip.AddressFamily == AddressFamily.InterNetwork)
 				{
 					ipAddress = ip;
 					break;
@@ -143,8 +142,7 @@ namespace DirectBT
 			var ipAddress = ipEntry.AddressList[0];
 			foreach (var ip in ipEntry.AddressList)
 			{
-				var family = ip.AddressFamily;
-				if(family == AddressFamily.InterNetwork)
+				if(ip.AddressFamily == AddressFamily.InterNetwork)
 				{
 					ipAddress = ip;
 					break;
