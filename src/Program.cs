@@ -18,7 +18,7 @@ namespace DirectBT
         private static BluetoothClient thisDevice;
         private static BluetoothDeviceInfo currInfo = null;
         private static Stream btStream;
-        private static System.Net.Sockets.Socket serverSocket;
+        private static System.Net.Sockets.Socket clientSocket;
         private static System.Net.Sockets.Socket commandSock;
 		private static int commandPortNum;
 		private static int sdbPortNum;
@@ -131,7 +131,7 @@ namespace DirectBT
 		}
 
         /// <summary>
-        /// Accepts exactly one client on the sdb port; the relay has a single serverSocket and no
+        /// Accepts exactly one client on the sdb port; the relay has a single clientSocket and no
         /// further Accept.
         /// </summary>
         private static void listenServerSocket()
@@ -159,11 +159,11 @@ namespace DirectBT
 				Console.Write("Waiting client...");
 
 			    serverSock.Listen(10);
-			    serverSocket = serverSock.Accept();
+			    clientSocket = serverSock.Accept();
 			    
                 AsyncObject obj = new AsyncObject(4096);
-                obj.WorkingSocket = serverSocket;
-                serverSocket.BeginReceive(obj.Buffer, 0, obj.Buffer.Length, SocketFlags.None, socketReceiveHandler, obj);
+                obj.WorkingSocket = clientSocket;
+                clientSocket.BeginReceive(obj.Buffer, 0, obj.Buffer.Length, SocketFlags.None, socketReceiveHandler, obj);
 			}
 			catch(Exception e)
 			{
@@ -215,7 +215,7 @@ namespace DirectBT
             if (bytesRead != 0)
             {
                 Console.Write("Write to Socket (" + bytesRead + ") : " + Encoding.ASCII.GetString(obj.Buffer, 0, bytesRead).Substring(0, (bytesRead > 10) ? 10 : bytesRead));
-                serverSocket.Send(obj.Buffer, bytesRead, SocketFlags.None);
+                clientSocket.Send(obj.Buffer, bytesRead, SocketFlags.None);
             }
             else
             {
